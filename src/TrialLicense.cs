@@ -7,7 +7,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-static class TrialLicense{internal const string Endpoint="https://activation.trial-service.example/activate";
+static class TrialLicense{internal static string Endpoint=Environment.GetEnvironmentVariable("PREFLOP_ACTIVATION")??"https://activation.trial-service.example/activate";
  /// <summary>
  /// 32 random bytes become 64 lowercase hex characters with the dashes removed.
  /// </summary>
