@@ -77,16 +77,12 @@ class LabWindow : Form
             // Gives the page and its opening frame time to start before anything is read; a slower
             // machine may need more.
             await Task.Delay(3200);
-            string sound = Path.Combine(Program.Root, "smoke-sound.json");
             // Writes null when the opening frame is absent, so a missing intro shows in the file
             // rather than as an exception.
-            File.WriteAllText(sound, await view.ExecuteScriptAsync("(()=>{const w=document.querySelector('iframe[title=\"PREFLOP LAB opening\"]')?.contentWindow;return w?JSON.stringify({muteButton:!!w.document.getElementById('sound'),audioState:w.eval('audio.state'),started:w.eval('started')}):null})()"));
-            string intro = Path.Combine(Program.Root, "smoke-intro.txt");
-            File.WriteAllText(intro, await view.ExecuteScriptAsync("document.querySelectorAll('iframe[title=\"PREFLOP LAB opening\"]').length"));
-            string first = await view.ExecuteScriptAsync("JSON.stringify({title:document.title,charts:Object.values(LIBRARY).reduce((a,g)=>a+Object.keys(g).length,0),hands:Object.values(LIBRARY).flatMap(g=>Object.values(g)).reduce((a,g)=>a+Object.keys(g).length,0),blank:state.hand===null,nav:!!document.getElementById('library-nav')})");
-            File.WriteAllText(Path.Combine(Program.Root, "smoke-main.json"), first);
-            string menu = Path.Combine(Program.Root, "smoke-menu.json");
-            File.WriteAllText(menu, await view.ExecuteScriptAsync("(()=>{const menu=[...document.querySelectorAll('.sidebar nav button')].map(x=>x.textContent.trim());state.mode='train';state.history=[{good:true,rng:true}];render();document.getElementById('refresh-score').click();return JSON.stringify({menu,dealer:document.querySelectorAll('.dealer-button').length,chips:document.querySelectorAll('.blind-chip').length,score:state.history.length})})()"));
+            File.WriteAllText(Path.Combine(Program.Root, "smoke-sound.json"), await view.ExecuteScriptAsync("(()=>{const w=document.querySelector('iframe[title=\"PREFLOP LAB opening\"]')?.contentWindow;return w?JSON.stringify({muteButton:!!w.document.getElementById('sound'),audioState:w.eval('audio.state'),started:w.eval('started')}):null})()"));
+            File.WriteAllText(Path.Combine(Program.Root, "smoke-intro.txt"), await view.ExecuteScriptAsync("document.querySelectorAll('iframe[title=\"PREFLOP LAB opening\"]').length"));
+            File.WriteAllText(Path.Combine(Program.Root, "smoke-main.json"), await view.ExecuteScriptAsync("JSON.stringify({title:document.title,charts:Object.values(LIBRARY).reduce((a,g)=>a+Object.keys(g).length,0),hands:Object.values(LIBRARY).flatMap(g=>Object.values(g)).reduce((a,g)=>a+Object.keys(g).length,0),blank:state.hand===null,nav:!!document.getElementById('library-nav')})"));
+            File.WriteAllText(Path.Combine(Program.Root, "smoke-menu.json"), await view.ExecuteScriptAsync("(()=>{const menu=[...document.querySelectorAll('.sidebar nav button')].map(x=>x.textContent.trim());state.mode='train';state.history=[{good:true,rng:true}];render();document.getElementById('refresh-score').click();return JSON.stringify({menu,dealer:document.querySelectorAll('.dealer-button').length,chips:document.querySelectorAll('.blind-chip').length,score:state.history.length})})()"));
             // Adds a throwaway six-player pack so the builder opens on data the test controls, not
             // on a user's packs.
             await view.ExecuteScriptAsync("rangeLibrary.packs.push({id:'smoke',name:'Desktop test',players:6,custom:{},edits:{},photos:[]});openBuilder('smoke');");
