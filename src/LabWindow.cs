@@ -86,14 +86,14 @@ class LabWindow : Form
             // Adds a throwaway six-player pack so the builder opens on data the test controls, not
             // on a user's packs.
             await view.ExecuteScriptAsync("rangeLibrary.packs.push({id:'smoke',name:'Desktop test',players:6,custom:{},edits:{},photos:[]});openBuilder('smoke');");
-            string checkpoint="";
+            string cells="";
             // Polls up to 30 times at 200 ms, about 6 s, for the builder frame to show 169 hand
             // cells; "0" is returned while the frame does not exist yet.
-            for(int i=0;i<30;i++){await Task.Delay(200);checkpoint=await view.ExecuteScriptAsync("(()=>{const w=document.getElementById('exact-editor')?.contentWindow;return w? w.eval('document.querySelectorAll(\\\"[data-hand]\\\").length'):0})()");if(checkpoint=="169")break;}
-            File.WriteAllText(Path.Combine(Program.Root,"smoke-editor.txt"),checkpoint);
+            for(int i=0;i<30;i++){await Task.Delay(200);cells=await view.ExecuteScriptAsync("(()=>{const w=document.getElementById('exact-editor')?.contentWindow;return w? w.eval('document.querySelectorAll(\\\"[data-hand]\\\").length'):0})()");if(cells=="169")break;}
+            File.WriteAllText(Path.Combine(Program.Root,"smoke-editor.txt"),cells);
             // A builder that never reaches 169 cells within the wait fails the run, so the save
             // step below never runs against a partial editor.
-            if(checkpoint!="169")throw new Exception("Embedded builder did not load: "+checkpoint);
+            if(cells!="169")throw new Exception("Embedded builder did not load: "+cells);
             // ExecuteScriptAsync returns once the submit is dispatched, so the short delay below
             // gives the save handler time to write the draft.
             await view.ExecuteScriptAsync("document.getElementById('exact-editor').contentWindow.eval(\"selected=['AA'];document.querySelector('[data-k=\\\"1\\\"]').value=80;document.querySelector('[data-k=\\\"1\\\"]').dispatchEvent(new Event('input'));document.getElementById('editor').requestSubmit();\")");
