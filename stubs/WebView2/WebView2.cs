@@ -20,9 +20,9 @@ public class CoreWebView2{public CoreWebView2Settings Settings=new CoreWebView2S
  // go to their waiting call and events are posted to the caller's SynchronizationContext.
  internal static async Task<CoreWebView2> Start(CoreWebView2Environment env){var v=new CoreWebView2{ui=SynchronizationContext.Current??new SynchronizationContext()};
   v.Browser=Process.Start(new ProcessStartInfo("chromium","--headless --no-sandbox --disable-gpu --disable-quic --no-first-run --disable-background-networking --disable-component-update --disable-sync --remote-debugging-port=0 \"--user-data-dir="+env.Folder+"\" "+env.Arguments+" about:blank"){UseShellExecute=false,RedirectStandardError=true});
-  string line;while((line=await v.Browser.StandardError.ReadLineAsync())!=null&&!line.StartsWith("DevTools listening on "))continue;if(line==null)throw new Exception("Chromium did not start.");var _=v.Browser.StandardError.ReadToEndAsync();
+  string line;while((line=await v.Browser.StandardError.ReadLineAsync())!=null&&!line.StartsWith("DevTools listening on "))continue;if(line==null)throw new Exception("Chromium did not start.");_=v.Browser.StandardError.ReadToEndAsync();
   using(var h=new System.Net.Http.HttpClient())await v.socket.ConnectAsync(new Uri((string)json.Deserialize<D[]>(await h.GetStringAsync("http://127.0.0.1:"+new Uri(line.Substring(22)).Port+"/json/list")).First(t=>(string)t["type"]=="page")["webSocketDebuggerUrl"]),CancellationToken.None);
-  var __=Task.Run(v.Read);await v.Send("Page.enable",null);return v;}
+  _=Task.Run(v.Read);await v.Send("Page.enable",null);return v;}
  async Task Read(){var buffer=new byte[65536];while(socket.State==WebSocketState.Open){var m=new MemoryStream();WebSocketReceiveResult r;do{r=await socket.ReceiveAsync(new ArraySegment<byte>(buffer),CancellationToken.None);m.Write(buffer,0,r.Count);}while(!r.EndOfMessage);
   var d=json.Deserialize<D>(Encoding.UTF8.GetString(m.ToArray()));TaskCompletionSource<D> t;if(!d.ContainsKey("id")){ui.Post(o=>Raise((string)d["method"],(D)d["params"]),null);continue;}
   lock(waiting){t=waiting[(int)d["id"]];waiting.Remove((int)d["id"]);}t.TrySetResult(d);}}
@@ -30,18 +30,18 @@ public class CoreWebView2{public CoreWebView2Settings Settings=new CoreWebView2S
   var bytes=Encoding.UTF8.GetBytes(json.Serialize(new D{{"id",id},{"method",method},{"params",args??new D()}}));await sending.WaitAsync();try{await socket.SendAsync(new ArraySegment<byte>(bytes),WebSocketMessageType.Text,true,CancellationToken.None);}finally{sending.Release();}
   var reply=await t.Task;if(reply.ContainsKey("error"))throw new InvalidOperationException(method+": "+json.Serialize(reply["error"]));return (D)reply["result"];}
  void Raise(string method,D p){if(method=="Page.loadEventFired")NavigationCompleted?.Invoke(this,EventArgs.Empty);if(method=="Page.windowOpen")NewWindowRequested?.Invoke(this,new CoreWebView2NewWindowRequestedEventArgs{Uri=(string)p["url"]});if(method!="Fetch.requestPaused")return;
-  var e=new CoreWebView2WebResourceRequestedEventArgs{Request=new CoreWebView2WebResourceRequest{Uri=(string)((D)p["request"])["url"]}};WebResourceRequested?.Invoke(this,e);var r=e.Response;if(r==null){var _=Send("Fetch.continueRequest",new{requestId=p["requestId"]});return;}
+  var e=new CoreWebView2WebResourceRequestedEventArgs{Request=new CoreWebView2WebResourceRequest{Uri=(string)((D)p["request"])["url"]}};WebResourceRequested?.Invoke(this,e);var r=e.Response;if(r==null){_=Send("Fetch.continueRequest",new{requestId=p["requestId"]});return;}
   var body=new MemoryStream();r.Content.CopyTo(body);var headers=r.Headers.Split(new[]{"\r\n"},StringSplitOptions.RemoveEmptyEntries).Select(h=>h.Split(new[]{':'},2)).Select(h=>new{name=h[0],value=h[1].Trim()});
-  var __=Send("Fetch.fulfillRequest",new{requestId=p["requestId"],responseCode=r.Status,responsePhrase=r.Reason,responseHeaders=headers,body=Convert.ToBase64String(body.ToArray())});}
- public void AddWebResourceRequestedFilter(string uri,CoreWebView2WebResourceContext context){patterns.Add(new{urlPattern=uri});var _=Send("Fetch.enable",new{patterns});}
+  _=Send("Fetch.fulfillRequest",new{requestId=p["requestId"],responseCode=r.Status,responsePhrase=r.Reason,responseHeaders=headers,body=Convert.ToBase64String(body.ToArray())});}
+ public void AddWebResourceRequestedFilter(string uri,CoreWebView2WebResourceContext context){patterns.Add(new{urlPattern=uri});_=Send("Fetch.enable",new{patterns});}
  // The value comes back as JSON text, "null" where it has none, as WebView2 gives it.
  public async Task<string> ExecuteScriptAsync(string script){var r=(D)(await Send("Runtime.evaluate",new{expression=script,returnByValue=true}))["result"];return r.ContainsKey("value")?json.Serialize(r["value"]):"null";}}
 }
 namespace Microsoft.Web.WebView2.WinForms{using Microsoft.Web.WebView2.Core;
 public class WebView2:System.Windows.Forms.Control{Uri source;public Color DefaultBackgroundColor;public CoreWebView2 CoreWebView2{get;private set;}
  public async Task EnsureCoreWebView2Async(CoreWebView2Environment env){CoreWebView2=await CoreWebView2.Start(env);}
- public Uri Source{get{return source;}set{source=value;var _=CoreWebView2.Send("Page.navigate",new{url=value.AbsoluteUri});}}
+ public Uri Source{get{return source;}set{source=value;_=CoreWebView2.Send("Page.navigate",new{url=value.AbsoluteUri});}}
  public Task<string> ExecuteScriptAsync(string script){return CoreWebView2.ExecuteScriptAsync(script);}
  // Browser.close lets Chromium write the profile (the page's localStorage) before it ends.
- protected override void Dispose(bool disposing){var b=CoreWebView2?.Browser;if(b!=null&&!b.HasExited){var _=CoreWebView2.Send("Browser.close",null);if(!b.WaitForExit(5000))b.Kill();}base.Dispose(disposing);}}
+ protected override void Dispose(bool disposing){var b=CoreWebView2?.Browser;if(b!=null&&!b.HasExited){_=CoreWebView2.Send("Browser.close",null);if(!b.WaitForExit(5000))b.Kill();}base.Dispose(disposing);}}
 }
